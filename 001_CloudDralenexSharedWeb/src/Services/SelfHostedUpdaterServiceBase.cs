@@ -32,6 +32,16 @@ public abstract class SelfHostedUpdaterServiceBase : ManifestUpdateCheckerBase
     private string _installDirectory;
     private string _windowsServiceName;
 
+    protected SelfHostedUpdaterServiceBase(string manifestUri, decimal currentVersion, string downloadPath, string installDirectory, string windowsServiceName)
+        : base(manifestUri, currentVersion)
+    {
+        _manifestUri = manifestUri;
+        _currentVersion = currentVersion;
+        _downloadPath = downloadPath;
+        _installDirectory = installDirectory;
+        _windowsServiceName = windowsServiceName;
+    }
+
     protected virtual Task NotifyAsync(string title, string message, CancellationToken cancellationToken)
     {
         return Task.CompletedTask;

@@ -222,9 +222,9 @@ public class AdminService
         ev.EndsAt = input.EndsAt;
         ev.WhereMaxAttempts = input.WhereMaxAttempts;
         ev.WhereCooldownSeconds = input.WhereCooldownSeconds;
-        // Team mode starts with one shared team that has the same name as the event, and
+        // Collaborative mode starts with one shared team that has the same name as the event, and
         // CreatePlayer puts every player into it.
-        if (ev.Mode == EventMode.Team)
+        if (ev.Mode == EventMode.Collaborative)
             ev.Teams.Add(new Team { Name = ev.Name, ProgressedAt = now });
         db.Events.Add(ev);
         await db.SaveChangesAsync(cancellationToken);
@@ -282,10 +282,10 @@ public class AdminService
                 && string.Equals(p.Name, name, StringComparison.CurrentCultureIgnoreCase)))
             throw new HttpException(409, "C'è già un giocatore con questo nome.");
         DateTime now = Now;
-        // In race mode every player gets a new team of their own named after them. In team mode
+        // In competitive mode every player gets a new team of their own named after them. In collaborative mode
         // there must be exactly one shared team, the one CreateEvent adds, and Single throws if
         // there are none or more than one.
-        Team team = ev.Mode != EventMode.Team
+        Team team = ev.Mode != EventMode.Collaborative
             ? new Team { Event = ev, Name = name, ProgressedAt = now }
             : ev.Teams.Single();
         // Only the hash of the token is stored. The plain token goes back to the caller once,
@@ -295,7 +295,7 @@ public class AdminService
         var player = new WorldTreasureHunt.Domain.Events.Player
         {
             Event = ev, Team = team, Name = name, TokenHash = PlayerTokens.Hash(token),
-            Status = PlayerStatus.Pending, CreatedAt = now
+            Status = PlayerStatus.New, CreatedAt = now
         };
         ev.Players.Add(player);
         await db.SaveChangesAsync(cancellationToken);
@@ -326,9 +326,9 @@ public class AdminService
         var player = await FindPlayer(eventId, playerId, cancellationToken);
         string token = PlayerTokens.Generate();
         player.TokenHash = PlayerTokens.Hash(token);
-        // The player goes back to Pending even if they were Revoked, so renewing the token also
+        // The player goes back to New even if they were Revoked, so renewing the token also
         // brings a revoked player back.
-        player.Status = PlayerStatus.Pending;
+        player.Status = PlayerStatus.New;
         player.SessionSecretHash = null;
         player.SessionEpoch++;
         await db.SaveChangesAsync(cancellationToken);

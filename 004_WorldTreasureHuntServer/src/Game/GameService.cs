@@ -52,7 +52,7 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
         // cookie for this player.
         player.SessionEpoch++;
         player.SessionSecretHash = PlayerTokens.Hash(secret);
-        player.Status = PlayerStatus.Playing;
+        player.Status = PlayerStatus.Active;
         player.LastSeenAt = Now;
         await _db.SaveChangesAsync(cancellationToken);
 
@@ -93,7 +93,7 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
         // the texts and the destination stay null.
         var step = ev.Steps.SingleOrDefault(s => s.Position == team.StepIndex);
         // Il testo della prova non si mostra prima dell'inizio dell'evento.
-        if (step is not null && evStatus is not EventStatus.NotStarted)
+        if (step is not null && evStatus is not EventStatus.Scheduled)
         {
             progress.WhereText = step.WhereText; // sempre: chi recupera mid-WHAT rilegge il dove
             if (team.Phase == StepPhase.What)
@@ -133,13 +133,13 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
             Progress = progress,
         };
 
-        if (ev.Mode is EventMode.Casual)
+        if (ev.Mode is EventMode.Competitive)
         {
             // Sorting happens in memory after ToListAsync, and the rank is the position after
             // sorting. Teams whose players have all left are excluded. Teams that tie on all three
             // keys get distinct consecutive ranks.
             state.Leaderboard = (await _db.Teams.AsNoTracking()
-                .Where(t => t.EventId == ev.Id && t.Players.Any(p => p.Status != PlayerStatus.Left))
+                .Where(t => t.EventId == ev.Id && t.Players.Any(p => p.Status != PlayerStatus.Revoked))
                 .Select(t => new
                 {
                     t.Id,
@@ -169,7 +169,7 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
         else
         {
             state.Teammates = await _db.Players.AsNoTracking()
-                .Where(p => p.TeamId == team.Id && p.Status != PlayerStatus.Left)
+                .Where(p => p.TeamId == team.Id && p.Status != PlayerStatus.Revoked)
                 .OrderBy(p => p.Name)
                 .Select(p => new Teammate { Name = p.Name, LastSeenAt = p.LastSeenAt, IsMe = p.Id == player.Id })
                 .ToListAsync(cancellationToken);
@@ -213,12 +213,12 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
             player.Event, request.StepIndex, request.Latitude, request.Longitude, player, now), cancellationToken);
 
         // Il broadcast parte da qui, dove nasce l'evento.
-        if (result.Outcome is WhereOutcome.TimeCollapsed or WhereOutcome.HitBand
-            && (player.Event.Mode is EventMode.HideAndSeek || result.Outcome is WhereOutcome.HitBand))
+        if (result.Outcome is WhereOutcome.Wrong or WhereOutcome.Correct
+            && (player.Event.Mode is EventMode.Collaborative || result.Outcome is WhereOutcome.Correct))
         {
-            // Only a band hit in hide-and-seek carries a text naming the player and the place;
+            // Only a correct Where in collaborative mode carries a text naming the player and the place;
             // every other broadcast has a null message.
-            var whereMessage = player.Event.Mode is EventMode.HideAndSeek && result.Outcome is WhereOutcome.HitBand
+            var whereMessage = player.Event.Mode is EventMode.Collaborative && result.Outcome is WhereOutcome.Correct
                 ? $"{player.Name} ha trovato il luogo: {player.Event.Steps.Single(s => s.Position == request.StepIndex).WhereText}"
                 : null;
             await _notifier.EventChanged(player.Event.PublicId, whereMessage);
@@ -243,22 +243,22 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
             player.Event, request.StepIndex, request.Latitude, request.Longitude, request.Heading, request.Pitch,
             player, now, WhatMinInterval), cancellationToken);
 
-        if (result.Outcome is WhatOutcome.Found)
+        if (result.Outcome is WhatOutcome.Correct)
         {
             var ev = player.Event;
             // The event closes only once this team is completed and no other team with at least
             // one player who has not left is still open. Teams whose players have all left do not
             // hold the event open.
             if (player.Team.IsCompleted && !await _db.Teams.AnyAsync(t =>
-                    t.EventId == ev.Id && t.CompletedAt == null && t.Players.Any(p => p.Status != PlayerStatus.Left), cancellationToken))
+                    t.EventId == ev.Id && t.CompletedAt == null && t.Players.Any(p => p.Status != PlayerStatus.Revoked), cancellationToken))
             {
                 // This is a second save after WithTeam's save. The team's completion is already
                 // stored even if this one fails.
-                ev.Close(EventClosure.TreasureFound, Now);
+                ev.Close(EventClosure.AllFinished, Now);
                 await _db.SaveChangesAsync(cancellationToken);
             }
-            // As in AnswerWhere, only hide-and-seek reveals the text of what was found.
-            var message = ev.Mode is EventMode.HideAndSeek
+            // As in AnswerWhere, only collaborative mode reveals the text of what was found.
+            var message = ev.Mode is EventMode.Collaborative
                 ? $"{player.Name} ha trovato: {ev.Steps.Single(s => s.Position == request.StepIndex).WhatText}"
                 : null;
             await _notifier.EventChanged(ev.PublicId, message);
@@ -323,7 +323,7 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
             : await _db.Players.Include(p => p.Event).SingleOrDefaultAsync(p => p.TokenHash == hash, cancellationToken);
         // A player who has left gets the same 404 as a bad token, so the response does not reveal
         // whether the token exists.
-        if (player is null || player.Status is PlayerStatus.Left)
+        if (player is null || player.Status is PlayerStatus.Revoked)
             throw new HttpException(404, "Invito non valido o revocato.");
         return player;
     }

@@ -1,8 +1,0 @@
-namespace WorldTreasureHunt.Server.Live;
-
-public interface IPlayNotifier
-{
-    Task EventChanged(Guid eventId, string? notice = null);
-
-    Task SessionSuperseded(long playerId, int epoch);
-}
