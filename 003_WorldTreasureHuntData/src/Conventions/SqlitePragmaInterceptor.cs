@@ -4,14 +4,14 @@ using Microsoft.EntityFrameworkCore.Diagnostics;
 namespace WorldTreasureHunt.Data.Conventions;
 
 /// <summary>
-/// Runs the PRAGMAs every SQLite connection needs as soon as it opens: foreign keys enforced (so
-/// the delete behaviours hold), write-ahead logging and a busy timeout for concurrent requests.
+/// Runs the PRAGMAs every SQLite connection needs as soon as it opens: foreign keys enforced, so
+/// the delete behaviours hold, and write-ahead logging, so readers go on while an answer is written.
 /// </summary>
 public class SqlitePragmaInterceptor : DbConnectionInterceptor
 {
   public static readonly SqlitePragmaInterceptor Instance = new();
 
-  private const string Pragmas = "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL; PRAGMA busy_timeout = 5000;";
+  private const string Pragmas = "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL;";
 
   public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData)
   {
