@@ -1,9 +1,12 @@
 using Cloud.Dralenex.Shared.Web.Middlewares;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using WorldTreasureHunt.Data;
 using WorldTreasureHunt.Server.Admin;
 using WorldTreasureHunt.Server.Game;
 using WorldTreasureHunt.Server.Live;
+using WorldTreasureHunt.Server.Users;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -15,6 +18,27 @@ builder.Services.AddSingleton<IPlayNotifier, PlayNotifier>();
 builder.Services.AddControllers();
 builder.Services.AddSignalR();
 
+builder.Services.AddAuthentication()
+    .AddJwtBearer(options =>
+    {
+        // Administrators sign in at the OIDC provider: tokens are checked against the keys its authority publishes.
+        var oidc = builder.Configuration.GetSection("Authentication:Oidc");
+        options.Authority = oidc["Authority"];
+        options.Audience = oidc["Audience"];
+        options.RequireHttpsMetadata = !builder.Environment.IsDevelopment();
+        // Claims keep the names they were issued with: "sub", Roles.ClaimType.
+        options.MapInboundClaims = false;
+    });
+
+var administrator = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme)
+    .RequireAuthenticatedUser()
+    .RequireClaim(Roles.ClaimType, Roles.Administrator)
+    .Build();
+builder.Services.AddAuthorizationBuilder()
+    .AddPolicy(Policies.Administrator, administrator)
+    // Whatever is not marked otherwise is for administrators.
+    .SetFallbackPolicy(administrator);
+
 var app = builder.Build();
 
 using (var scope = app.Services.CreateScope())
@@ -23,6 +47,8 @@ using (var scope = app.Services.CreateScope())
 }
 
 app.UseHttpException();
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapControllers();
 
 app.Run();
