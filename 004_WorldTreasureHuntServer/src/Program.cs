@@ -1,4 +1,5 @@
 using Cloud.Dralenex.Shared.Web.Middlewares;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
@@ -6,6 +7,7 @@ using WorldTreasureHunt.Data;
 using WorldTreasureHunt.Server.Admin;
 using WorldTreasureHunt.Server.Game;
 using WorldTreasureHunt.Server.Live;
+using WorldTreasureHunt.Server.Players;
 using WorldTreasureHunt.Server.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -17,6 +19,7 @@ builder.Services.AddScoped<GameService>();
 builder.Services.AddSingleton<IPlayNotifier, PlayNotifier>();
 builder.Services.AddControllers();
 builder.Services.AddSignalR();
+builder.Services.AddPlayRateLimits(builder.Configuration);
 
 builder.Services.AddAuthentication()
     .AddJwtBearer(options =>
@@ -28,7 +31,8 @@ builder.Services.AddAuthentication()
         options.RequireHttpsMetadata = !builder.Environment.IsDevelopment();
         // Claims keep the names they were issued with: "sub", Roles.ClaimType.
         options.MapInboundClaims = false;
-    });
+    })
+    .AddScheme<AuthenticationSchemeOptions, PlayerSessionHandler>(PlayerSession.Scheme, null);
 
 var administrator = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme)
     .RequireAuthenticatedUser()
@@ -37,7 +41,10 @@ var administrator = new AuthorizationPolicyBuilder(JwtBearerDefaults.Authenticat
 builder.Services.AddAuthorizationBuilder()
     .AddPolicy(Policies.Administrator, administrator)
     // Whatever is not marked otherwise is for administrators.
-    .SetFallbackPolicy(administrator);
+    .SetFallbackPolicy(administrator)
+    .AddPolicy(Policies.Player, policy => policy
+        .AddAuthenticationSchemes(PlayerSession.Scheme)
+        .RequireAuthenticatedUser());
 
 var app = builder.Build();
 
@@ -49,6 +56,9 @@ using (var scope = app.Services.CreateScope())
 app.UseHttpException();
 app.UseAuthentication();
 app.UseAuthorization();
+// After authorization, which signs the player in: the answer limiter partitions by the player claim.
+app.UseRateLimiter();
 app.MapControllers();
+app.MapHub<PlayHub>(PlayHub.Path);
 
 app.Run();

@@ -1,19 +1,23 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Threading.Channels;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using WorldTreasureHunt.Server.Admin;
+using WorldTreasureHunt.Server.Live;
 
 namespace WorldTreasureHunt.Tests;
 
 /// <summary>The server as Program joins it, over a temporary SQLite file, trusting tokens the tests sign.</summary>
-public class TestApp : WebApplicationFactory<Program>
+public class TestApp(params (string Key, string Value)[] settings) : WebApplicationFactory<Program>
 {
     private static readonly SymmetricSecurityKey SigningKey = new(new byte[32]);
 
@@ -25,6 +29,8 @@ public class TestApp : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DataBase", $"Filename={DatabasePath}");
+        foreach (var (key, value) in settings)
+            builder.UseSetting(key, value);
         builder.ConfigureTestServices(services =>
         {
             services.AddSingleton<TimeProvider>(Clock);
@@ -53,6 +59,35 @@ public class TestApp : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>A player's page: redeems the invitation and keeps the session cookie.</summary>
+    public async Task<HttpClient> Play(string token)
+    {
+        var client = CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+        var response = await client.PostAsJsonAsync("/api/play/start", new { token });
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}");
+        client.DefaultRequestHeaders.Add("Cookie", response.Headers.GetValues("Set-Cookie").Single().Split(';')[0]);
+        return client;
+    }
+
+    /// <summary>The page's connection to the live hub, with what it receives.</summary>
+    public async Task<(HubConnection Connection, Channel<string?> Changed, Channel<int> Superseded)> Live(HttpClient page)
+    {
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(Server.BaseAddress, PlayHub.Path), options =>
+            {
+                options.Transports = HttpTransportType.LongPolling;
+                options.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                options.Headers["Cookie"] = page.DefaultRequestHeaders.GetValues("Cookie").Single();
+            })
+            .Build();
+        var changed = Channel.CreateUnbounded<string?>();
+        var superseded = Channel.CreateUnbounded<int>();
+        connection.On<string?>(PlayHub.ChangedMethod, notice => changed.Writer.TryWrite(notice));
+        connection.On<int>(PlayHub.SupersededMethod, epoch => superseded.Writer.TryWrite(epoch));
+        await connection.StartAsync();
+        return (connection, changed, superseded);
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
@@ -64,6 +99,9 @@ public class TestApp : WebApplicationFactory<Program>
 
 public static class HttpExtensions
 {
+    /// <summary>The next message of a live channel, within a few seconds.</summary>
+    public static Task<T> Next<T>(this Channel<T> channel) => channel.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+
     /// <summary>Sends the body as JSON and reads the answer, failing with the server's message on an error status.</summary>
     public static async Task<T> Send<T>(this HttpClient client, HttpMethod method, string path, object? body = null)
     {
