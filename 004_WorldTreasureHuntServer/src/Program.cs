@@ -5,8 +5,10 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using WorldTreasureHunt.Data;
 using WorldTreasureHunt.Server.Admin;
+using WorldTreasureHunt.Server.ApiKeys;
 using WorldTreasureHunt.Server.Game;
 using WorldTreasureHunt.Server.Live;
+using WorldTreasureHunt.Server.Mcp;
 using WorldTreasureHunt.Server.Players;
 using WorldTreasureHunt.Server.Users;
 
@@ -20,6 +22,10 @@ builder.Services.AddSingleton<IPlayNotifier, PlayNotifier>();
 builder.Services.AddControllers();
 builder.Services.AddSignalR();
 builder.Services.AddPlayRateLimits(builder.Configuration);
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddMcpServer(options => options.ServerInstructions = HuntTools.Instructions)
+    .WithHttpTransport()
+    .WithTools<HuntTools>();
 
 builder.Services.AddAuthentication()
     .AddJwtBearer(options =>
@@ -32,7 +38,8 @@ builder.Services.AddAuthentication()
         // Claims keep the names they were issued with: "sub", Roles.ClaimType.
         options.MapInboundClaims = false;
     })
-    .AddScheme<AuthenticationSchemeOptions, PlayerSessionHandler>(PlayerSession.Scheme, null);
+    .AddScheme<AuthenticationSchemeOptions, PlayerSessionHandler>(PlayerSession.Scheme, null)
+    .AddScheme<AuthenticationSchemeOptions, ApiKeyAuthenticationHandler>(ApiKeyAuthenticationHandler.SchemeName, null);
 
 var administrator = new AuthorizationPolicyBuilder(JwtBearerDefaults.AuthenticationScheme)
     .RequireAuthenticatedUser()
@@ -44,7 +51,10 @@ builder.Services.AddAuthorizationBuilder()
     .SetFallbackPolicy(administrator)
     .AddPolicy(Policies.Player, policy => policy
         .AddAuthenticationSchemes(PlayerSession.Scheme)
-        .RequireAuthenticatedUser());
+        .RequireAuthenticatedUser())
+    .AddPolicy(Policies.McpApiKey, policy => policy
+        .AddAuthenticationSchemes(ApiKeyAuthenticationHandler.SchemeName)
+        .RequireClaim(ApiKeyAuthenticationHandler.ScopeClaimType, "mcp"));
 
 var app = builder.Build();
 
@@ -60,5 +70,6 @@ app.UseAuthorization();
 app.UseRateLimiter();
 app.MapControllers();
 app.MapHub<PlayHub>(PlayHub.Path);
+app.MapMcp("/api/mcp").RequireAuthorization(Policies.McpApiKey);
 
 app.Run();
