@@ -10,6 +10,7 @@ using WorldTreasureHunt.Server.Game;
 using WorldTreasureHunt.Server.Live;
 using WorldTreasureHunt.Server.Mcp;
 using WorldTreasureHunt.Server.Players;
+using WorldTreasureHunt.Server.Services;
 using WorldTreasureHunt.Server.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -23,6 +24,7 @@ builder.Services.AddControllers();
 builder.Services.AddSignalR();
 builder.Services.AddPlayRateLimits(builder.Configuration);
 builder.Services.AddHttpContextAccessor();
+builder.Services.AddHostedService<UpdaterService>();
 builder.Services.AddMcpServer(options => options.ServerInstructions = HuntTools.Instructions)
     .WithHttpTransport()
     .WithTools<HuntTools>();
@@ -71,5 +73,9 @@ app.UseRateLimiter();
 app.MapControllers();
 app.MapHub<PlayHub>(PlayHub.Path);
 app.MapMcp("/api/mcp").RequireAuthorization(Policies.McpApiKey);
+if (app.Environment.IsDevelopment())
+{
+    app.MapDevelopmentDemo();
+}
 
 app.Run();

@@ -13,6 +13,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using WorldTreasureHunt.Server.Admin;
 using WorldTreasureHunt.Server.Live;
+using WorldTreasureHunt.Server.Services;
 
 namespace WorldTreasureHunt.Tests;
 
@@ -34,6 +35,8 @@ public class TestApp(params (string Key, string Value)[] settings) : WebApplicat
         builder.ConfigureTestServices(services =>
         {
             services.AddSingleton<TimeProvider>(Clock);
+            // The updater works in fixed folders; its own test runs it alone.
+            services.Remove(services.Single(d => d.ImplementationType == typeof(UpdaterService)));
             services.PostConfigure<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme, options =>
             {
                 options.TokenValidationParameters.ValidIssuer = "tests";
