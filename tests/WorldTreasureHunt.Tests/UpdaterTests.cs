@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -25,8 +26,9 @@ public class UpdaterTests
             writer.Write("20991231.1");
         await using var updateServer = WebApplication.Create();
         updateServer.Urls.Add("http://127.0.0.1:0");
+        var sha256 = "00";
         updateServer.MapGet("/manifest.json", (HttpRequest request) =>
-            new { Version = "20991231.1", PackageUri = $"http://{request.Host}/package.zip" });
+            new { Version = "20991231.1", PackageUri = $"http://{request.Host}/package.zip", Sha256 = sha256 });
         updateServer.MapGet("/package.zip", () => Results.File(package.ToArray(), "application/zip"));
         await updateServer.StartAsync();
         var manifest = $"{updateServer.Urls.Single()}/manifest.json";
@@ -37,6 +39,11 @@ public class UpdaterTests
             Assert.False(Directory.Exists(extracted));
             Assert.Empty(Directory.GetFiles("./Updates"));
 
+            // A package that is not the one the manifest vouches for is not installed.
+            await Assert.ThrowsAsync<InvalidDataException>(() => Updater("20261214.1", manifest).CheckForUpdateAsync());
+            Assert.False(Directory.Exists(extracted));
+
+            sha256 = Convert.ToHexString(SHA256.HashData(package.ToArray()));
             await Updater("20261214.1", manifest).CheckForUpdateAsync();
             Assert.Equal("20991231.1", File.ReadAllText(Path.Combine(extracted, "server", "VERSION.txt")));
 

@@ -64,7 +64,8 @@ public class HttpExceptionMiddleware
         {
             var httpException = exception as HttpException ?? _exceptionHandler?.Invoke(exception);
 
-            if (httpException == null)
+            // Once the response has started its status can no longer be set: the original error goes on.
+            if (httpException == null || context.Response.HasStarted)
             {
                 throw;
             }

@@ -14,4 +14,9 @@ public class UpdateManifest
     /// Where the package of that version is downloaded from.
     /// </summary>
     public string PackageUri { get; set; }
+
+    /// <summary>
+    /// The SHA-256 of the package, in hexadecimal: a package that does not match it is not installed.
+    /// </summary>
+    public string Sha256 { get; set; }
 }

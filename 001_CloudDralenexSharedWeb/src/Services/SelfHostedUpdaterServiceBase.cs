@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -165,6 +167,13 @@ public abstract class SelfHostedUpdaterServiceBase : ManifestUpdateCheckerBase
             _log.Info($"Downloaded new package in '{toBeInstalledFilePath}'.");
         }
 
+        // Only the package the manifest vouches for is installed: its SHA-256 must be the published one.
+        using (var stream = File.OpenRead(toBeInstalledFilePath))
+        {
+            if (!string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken)), remoteManifest.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException($"Package '{toBeInstalledFilePath}' does not match the SHA-256 of the manifest; version '{remoteVersion}' is not installed.");
+        }
+
         var unzipPath = Path.Combine(_installDirectory, remoteVersion);
 
         if (Directory.Exists(unzipPath))
@@ -217,7 +226,7 @@ public abstract class SelfHostedUpdaterServiceBase : ManifestUpdateCheckerBase
         {
             var folderNameIsVersion = Regex.IsMatch(directoryPath, @"\d{8}\.\d*$");
 
-            if (folderNameIsVersion && decimal.Parse(directoryPath.Split(Path.DirectorySeparatorChar).Last()) < _currentVersion)
+            if (folderNameIsVersion && decimal.Parse(directoryPath.Split(Path.DirectorySeparatorChar).Last(), CultureInfo.InvariantCulture) < _currentVersion)
             {
                 try
                 {
