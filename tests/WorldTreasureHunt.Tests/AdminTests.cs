@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using WorldTreasureHunt.Domain.Events;
 using WorldTreasureHunt.Server.Admin;
 using WorldTreasureHunt.Server.Controllers;
@@ -32,6 +33,25 @@ public class AdminTests
 
         Assert.Equal(204, (await admin.Call(HttpMethod.Delete, $"/api/hunts/{hunt.Id}")).Status);
         Assert.Equal((404, "Caccia non trovata."), await admin.Call(HttpMethod.Get, $"/api/hunts/{hunt.Id}"));
+    }
+
+    [Fact]
+    public async Task A_replacement_whose_new_steps_fail_to_save_keeps_the_old_ones()
+    {
+        using var app = new TestApp();
+        var admin = app.Admin();
+        var hunt = await admin.Send<HuntDetail>(HttpMethod.Post, "/api/hunts", Samples.Hunt());
+        using (var database = new SqliteConnection($"Filename={app.DatabasePath}"))
+        {
+            database.Open();
+            using var failing = database.CreateCommand();
+            failing.CommandText = "CREATE TRIGGER failing_insert BEFORE INSERT ON hunt_step BEGIN SELECT RAISE(ABORT, 'disk full'); END;";
+            failing.ExecuteNonQuery();
+        }
+
+        Assert.Equal(500, (await admin.Call(HttpMethod.Put, $"/api/hunts/{hunt.Id}", Samples.Hunt())).Status);
+        var read = await admin.Send<HuntDetail>(HttpMethod.Get, $"/api/hunts/{hunt.Id}");
+        Assert.Equal((1, 2), (read.Version, read.Steps.Count));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
@@ -20,6 +21,8 @@ public class UpdaterTests
     [Fact]
     public async Task The_updater_extracts_a_newer_package_only_and_removes_older_version_folders()
     {
+        // Versions keep their dot as the decimal point under a culture that writes a comma.
+        CultureInfo.CurrentCulture = new CultureInfo("it-IT");
         var package = new MemoryStream();
         using (var zip = new ZipArchive(package, ZipArchiveMode.Create, leaveOpen: true))
         using (var writer = new StreamWriter(zip.CreateEntry("server/VERSION.txt").Open()))

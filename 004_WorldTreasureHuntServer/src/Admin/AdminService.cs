@@ -74,8 +74,9 @@ public class AdminService
         Hunt hunt = await FindHunt(id, cancellationToken);
         // The old steps are deleted and saved before Apply re-adds them from position 0, because
         // new rows would otherwise share a (hunt, position) slot with rows still in the table; the
-        // existing comment names key conflicts as the reason. This runs as two separate saves, so
-        // if the second save fails the hunt is left with no steps.
+        // existing comment names key conflicts as the reason. Both saves run in one transaction, so
+        // if the second save fails the removal is rolled back and the hunt keeps its old steps.
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         db.HuntSteps.RemoveRange(hunt.Steps);
         hunt.Steps.Clear();
         // Persistiamo la rimozione prima di reinserire: niente conflitti di chiave.
@@ -87,6 +88,7 @@ public class AdminService
         hunt.Version++;
         hunt.UpdatedAt = Now;
         await db.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
         return ToDetail(hunt);
     }
 
@@ -262,12 +264,15 @@ public class AdminService
         Event ev = await FindEvent(id, cancellationToken);
         // Team results and players are removed and saved before the event itself is removed, so
         // rows that point at the event are gone before its row is deleted. Teams and steps are not
-        // removed here and are left to whatever the delete of the event does to them.
+        // removed here and are left to whatever the delete of the event does to them. Both saves
+        // run in one transaction, so a failed second save leaves the event whole.
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         db.TeamStepResults.RemoveRange(ev.Teams.SelectMany(t => t.Results));
         db.Players.RemoveRange(ev.Players);
         await db.SaveChangesAsync(cancellationToken);
         db.Events.Remove(ev);
         await db.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
     }
 
     /** Nomina un giocatore: in gara ha un gruppo tutto suo, in squadra entra in quello condiviso. */

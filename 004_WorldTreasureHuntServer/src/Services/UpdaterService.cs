@@ -1,3 +1,4 @@
+using System.Globalization;
 using Cloud.Dralenex.Shared.Web.Services;
 
 namespace WorldTreasureHunt.Server.Services;
@@ -14,7 +15,7 @@ class UpdaterService : SelfHostedUpdaterServiceBase, IHostedService
     /// </summary>
     public UpdaterService(IConfiguration configuration) 
         : base(configuration["UpdaterManifestUri"],
-            decimal.Parse(configuration["Version"]),
+            decimal.Parse(configuration["Version"], CultureInfo.InvariantCulture),
             "./Updates",
             Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..")),
             "WorldTreasureHunt.Server")
