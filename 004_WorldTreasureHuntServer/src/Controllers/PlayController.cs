@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
 using WorldTreasureHunt.Server.Game;
 using WorldTreasureHunt.Server.Players;
+using WorldTreasureHunt.Server.Users;
 
 namespace WorldTreasureHunt.Server.Controllers;
 
@@ -14,12 +15,12 @@ namespace WorldTreasureHunt.Server.Controllers;
 /// </remarks>
 [ApiController]
 [Route("api/play")]
-[Authorize(Policy = "Player")]
+[Authorize(Policy = Policies.Player)]
 public class PlayController(GameService _game) : ControllerBase {
   /// <summary>Invitation summary for the landing page.</summary>
   [HttpGet("invitation/{token}")]
   [AllowAnonymous]
-  [EnableRateLimiting("token")]
+  [EnableRateLimiting(RateLimits.Token)]
   public Task<Invitation> GetInvitation(string token, CancellationToken cancellationToken) {
     // Anonymous because the visitor has no session yet; the "token" limiter throttles guessing
     // tokens on this route.
@@ -29,13 +30,13 @@ public class PlayController(GameService _game) : ControllerBase {
   /// <summary>Redeems the invitation token for a play session and sets the session cookie.</summary>
   [HttpPost("start")]
   [AllowAnonymous]
-  [EnableRateLimiting("token")]
+  [EnableRateLimiting(RateLimits.Token)]
   public async Task<PlayState> Start(StartRequest request, CancellationToken cancellationToken) {
     (PlayState state, string token) = await _game.Start(request.Token, cancellationToken);
 
     // The session token goes only into the cookie, not the body; the cookie options are built per
     // request by PlayerSession.
-    Response.Cookies.Append("wth_session", token, PlayerSession.CookieOptions(Request));
+    Response.Cookies.Append(PlayerSession.CookieName, token, PlayerSession.CookieOptions(Request));
 
     return state;
   }
@@ -57,7 +58,7 @@ public class PlayController(GameService _game) : ControllerBase {
 
   /// <summary>Where answer: the verdict on where the player is.</summary>
   [HttpPost("where")]
-  [EnableRateLimiting("answer")]
+  [EnableRateLimiting(RateLimits.Answer)]
   public Task<WhereAnswer> AnswerWhere(WhereRequest request, CancellationToken cancellationToken) {
     // The "answer" limiter caps how fast answers can be submitted, on top of any attempt limits
     // the game applies.
@@ -66,7 +67,7 @@ public class PlayController(GameService _game) : ControllerBase {
 
   /// <summary>What answer: identification of what the player frames.</summary>
   [HttpPost("what")]
-  [EnableRateLimiting("answer")]
+  [EnableRateLimiting(RateLimits.Answer)]
   public Task<WhatAnswer> AnswerWhat(WhatRequest request, CancellationToken cancellationToken) {
     return _game.AnswerWhat(PlayerSession.PlayerId(User), request, cancellationToken);
   }
@@ -77,7 +78,7 @@ public class PlayController(GameService _game) : ControllerBase {
   public IActionResult Logout() {
     // Deleting needs the same cookie options as setting it, or the browser keeps the cookie;
     // anonymous so an expired session can still log out.
-    Response.Cookies.Delete("wth_session", PlayerSession.CookieOptions(Request));
+    Response.Cookies.Delete(PlayerSession.CookieName, PlayerSession.CookieOptions(Request));
     return NoContent();
   }
 }

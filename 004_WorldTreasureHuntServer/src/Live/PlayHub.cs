@@ -2,11 +2,12 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
 using WorldTreasureHunt.Server.Players;
+using WorldTreasureHunt.Server.Users;
 
 namespace WorldTreasureHunt.Server.Live;
 
 /// <summary>Live channel to the players: one event group for everybody, one group per player.</summary>
-[Authorize("Player")]
+[Authorize(Policies.Player)]
 public class PlayHub : Hub
 {
     /// <summary>Hub address.</summary>
@@ -31,7 +32,7 @@ public class PlayHub : Hub
         // throws and the connection fails.
         ClaimsPrincipal p = Context.User!;
         await Groups.AddToGroupAsync(Context.ConnectionId,
-            EventGroup(Guid.ParseExact(p.FindFirst("wth:event")!.Value, "N")));
+            EventGroup(Guid.ParseExact(p.FindFirst(PlayerSession.EventIdClaim)!.Value, "N")));
         // The per-player group lets a new link close only this player's older connections without
         // reaching teammates.
         await Groups.AddToGroupAsync(Context.ConnectionId, PlayerGroup(PlayerSession.PlayerId(p)));

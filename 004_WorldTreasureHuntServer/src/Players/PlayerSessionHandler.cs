@@ -27,7 +27,7 @@ public class PlayerSessionHandler : AuthenticationHandler<AuthenticationSchemeOp
     {
         // A missing or empty cookie yields NoResult rather than Fail, so other schemes or
         // anonymous endpoints can still handle the request.
-        if (!Request.Cookies.TryGetValue("wth_session", out var cookie) ||
+        if (!Request.Cookies.TryGetValue(PlayerSession.CookieName, out var cookie) ||
             string.IsNullOrEmpty(cookie))
             return AuthenticateResult.NoResult();
 
@@ -53,7 +53,7 @@ public class PlayerSessionHandler : AuthenticationHandler<AuthenticationSchemeOp
         // HandleChallengeAsync answers 409 instead of 401.
         if (epoch != player.SessionEpoch)
         {
-            Context.Items["wth:superseded"] = true;
+            Context.Items[PlayerSession.SupersededItem] = true;
             return AuthenticateResult.Fail("Superseded session.");
         }
 
@@ -66,20 +66,20 @@ public class PlayerSessionHandler : AuthenticationHandler<AuthenticationSchemeOp
         // in "N" format.
         var identity = new ClaimsIdentity(new[]
         {
-            new Claim("wth:player", player.Id.ToString()),
-            new Claim("wth:event", player.EventId.ToString("N")),
-            new Claim("wth:epoch", epoch.ToString()),
-        }, "PlayerSession");
+            new Claim(PlayerSession.PlayerIdClaim, player.Id.ToString()),
+            new Claim(PlayerSession.EventIdClaim, player.EventId.ToString("N")),
+            new Claim(PlayerSession.EpochClaim, epoch.ToString()),
+        }, PlayerSession.Scheme);
 
         return AuthenticateResult.Success(
-            new AuthenticationTicket(new ClaimsPrincipal(identity), "PlayerSession"));
+            new AuthenticationTicket(new ClaimsPrincipal(identity), PlayerSession.Scheme));
     }
 
     protected override async Task HandleChallengeAsync(AuthenticationProperties properties)
     {
         // This key is set only when the epoch check fails, so it separates "taken over elsewhere"
         // from every other failure.
-        if (Context.Items.ContainsKey("wth:superseded"))
+        if (Context.Items.ContainsKey(PlayerSession.SupersededItem))
         {
             Response.StatusCode = StatusCodes.Status409Conflict;
             await Response.WriteAsJsonAsync(new { reason = "Sessione ripresa su un altro dispositivo." });

@@ -27,7 +27,7 @@ public static class RateLimits
             // share a budget; anonymous callers fall back to IP.
             options.AddPolicy(Answer, context =>
                 RateLimitPartition.GetFixedWindowLimiter(
-                    context.User.FindFirst("wth:player")?.Value
+                    context.User.FindFirst(PlayerSession.PlayerIdClaim)?.Value
                         ?? context.Connection.RemoteIpAddress?.ToString()
                         ?? "unknown",
                     _ => Window(answerPerMinute)));
