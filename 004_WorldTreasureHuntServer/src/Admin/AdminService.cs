@@ -129,8 +129,8 @@ public class AdminService
                 TargetLongitude = step.TargetLongitude,
                 TargetHeading = WorldTreasureHunt.Domain.Geography.GeoMath.NormalizeHeading(step.TargetHeading),
                 TargetPitch = step.TargetPitch,
-                TargetDistanceMeters = step.TargetDistanceMeters > 0 ? step.TargetDistanceMeters : 25,
-                TargetAngleDegrees = step.TargetAngleDegrees > 0 ? step.TargetAngleDegrees : 10
+                TargetDistanceMeters = step.TargetDistanceMeters > 0 ? step.TargetDistanceMeters : StepDefinition.DefaultTargetDistanceMeters,
+                TargetAngleDegrees = step.TargetAngleDegrees > 0 ? step.TargetAngleDegrees : StepDefinition.DefaultTargetAngleDegrees
             });
         }
     }

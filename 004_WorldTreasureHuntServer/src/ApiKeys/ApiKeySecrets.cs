@@ -31,7 +31,7 @@ public static class ApiKeySecrets {
   public static string DisplayPrefix(string secret) {
     // 12 characters are "wth_mcp_" plus the first 4 random ones; shorter input is returned whole
     // instead of throwing.
-    return secret[..Math.Min(12, secret.Length)];
+    return secret[..Math.Min(domain.ApiKey.PrefixLength, secret.Length)];
   }
 
   /// <summary>Extracts a key from an <c>Authorization: Bearer</c> header, if that is its shape.</summary>

@@ -35,8 +35,8 @@ public class ApiKeysController(WorldTreasureHuntDbContext _db, TimeProvider _tim
     // The name is trimmed before the length check, so "  " counts as empty and is refused with
     // 400.
     string? name = input?.Name?.Trim();
-    if (string.IsNullOrEmpty(name) || name.Length > 100) {
-      throw new HttpException(400, $"Il nome deve avere da 1 a {100} caratteri.");
+    if (string.IsNullOrEmpty(name) || name.Length > ApiKey.NameMaxLength) {
+      throw new HttpException(400, $"Il nome deve avere da 1 a {ApiKey.NameMaxLength} caratteri.");
     }
 
     // An omitted scope becomes Mcp; Generate throws for any scope it has no prefix for.

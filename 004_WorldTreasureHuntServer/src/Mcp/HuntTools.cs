@@ -150,8 +150,8 @@ public class HuntTools(AdminService _admin,
         EventMode mode,
         [System.ComponentModel.Description("Start, UTC ISO 8601. Default: now.")] DateTime? startsAt = null,
         [System.ComponentModel.Description("Optional end, UTC ISO 8601.")] DateTime? endsAt = null,
-        [System.ComponentModel.Description("Attempts for each \"where\" before the cooldown (default 3).")] int whereMaxAttempts = 3,
-        [System.ComponentModel.Description("Cooldown after the attempts run out, in seconds (default 300).")] int whereCooldownSeconds = 300,
+        [System.ComponentModel.Description("Attempts for each \"where\" before the cooldown (default 3).")] int whereMaxAttempts = Event.DefaultWhereMaxAttempts,
+        [System.ComponentModel.Description("Cooldown after the attempts run out, in seconds (default 300).")] int whereCooldownSeconds = Event.DefaultWhereCooldownSeconds,
         CancellationToken cancellationToken = default)
     {
         // The log line records the hunt id, not the event name, because the event does not exist
