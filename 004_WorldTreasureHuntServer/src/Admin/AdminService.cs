@@ -2,6 +2,7 @@ using Cloud.Dralenex.Shared.Web.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using WorldTreasureHunt.Data;
 using WorldTreasureHunt.Domain.Events;
+using WorldTreasureHunt.Domain.Geography;
 using WorldTreasureHunt.Domain.Hunts;
 using WorldTreasureHunt.Server.Live;
 using WorldTreasureHunt.Server.Players;
@@ -20,11 +21,11 @@ public class AdminService
     private readonly TimeProvider time;
     private readonly IPlayNotifier notifier;
 
-    public AdminService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPlayNotifier _notifier)
+    public AdminService(WorldTreasureHuntDbContext db, TimeProvider time, IPlayNotifier notifier)
     {
-        db = _db;
-        time = _time;
-        notifier = _notifier;
+        this.db = db;
+        this.time = time;
+        this.notifier = notifier;
     }
 
     /// <summary>
@@ -73,9 +74,9 @@ public class AdminService
         Validate(input);
         Hunt hunt = await FindHunt(id, cancellationToken);
         // The old steps are deleted and saved before Apply re-adds them from position 0, because
-        // new rows would otherwise share a (hunt, position) slot with rows still in the table; the
-        // existing comment names key conflicts as the reason. Both saves run in one transaction, so
-        // if the second save fails the removal is rolled back and the hunt keeps its old steps.
+        // new rows would otherwise share a (hunt, position) slot with rows still in the table. Both
+        // saves run in one transaction, so if the second save fails the removal is rolled back and
+        // the hunt keeps its old steps.
         await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         db.HuntSteps.RemoveRange(hunt.Steps);
         hunt.Steps.Clear();
@@ -112,7 +113,7 @@ public class AdminService
         hunt.StartLongitude = input.StartLongitude;
         // Headings are normalised when saved, so what gets stored can differ from what was sent
         // in.
-        hunt.StartHeading = WorldTreasureHunt.Domain.Geography.GeoMath.NormalizeHeading(input.StartHeading);
+        hunt.StartHeading = GeoMath.NormalizeHeading(input.StartHeading);
         for (int i = 0; i < input.Steps.Count; i++)
         {
             StepInput step = input.Steps[i];
@@ -127,7 +128,7 @@ public class AdminService
                 TargetPano = step.TargetPano,
                 TargetLatitude = step.TargetLatitude,
                 TargetLongitude = step.TargetLongitude,
-                TargetHeading = WorldTreasureHunt.Domain.Geography.GeoMath.NormalizeHeading(step.TargetHeading),
+                TargetHeading = GeoMath.NormalizeHeading(step.TargetHeading),
                 TargetPitch = step.TargetPitch,
                 TargetDistanceMeters = step.TargetDistanceMeters > 0 ? step.TargetDistanceMeters : StepDefinition.DefaultTargetDistanceMeters,
                 TargetAngleDegrees = step.TargetAngleDegrees > 0 ? step.TargetAngleDegrees : StepDefinition.DefaultTargetAngleDegrees
@@ -137,15 +138,15 @@ public class AdminService
 
     private static void Validate(HuntInput input)
     {
-        if (!WorldTreasureHunt.Domain.Geography.GeoMath.IsValid(input.StartLatitude, input.StartLongitude))
+        if (!GeoMath.IsValid(input.StartLatitude, input.StartLongitude))
             throw new HttpException(400, "Punto di partenza non valido.");
         for (int i = 0; i < input.Steps.Count; i++)
         {
             StepInput step = input.Steps[i];
             if (string.IsNullOrWhiteSpace(step.WhereText) || string.IsNullOrWhiteSpace(step.WhatText))
                 throw new HttpException(400, $"Step {i + 1}: testi \"Dove\" e \"Cosa\" obbligatori.");
-            if (!WorldTreasureHunt.Domain.Geography.GeoMath.IsValid(step.WhereLatitude, step.WhereLongitude)
-                || !WorldTreasureHunt.Domain.Geography.GeoMath.IsValid(step.TargetLatitude, step.TargetLongitude))
+            if (!GeoMath.IsValid(step.WhereLatitude, step.WhereLongitude)
+                || !GeoMath.IsValid(step.TargetLatitude, step.TargetLongitude))
                 throw new HttpException(400, $"Step {i + 1}: coordinate non valide.");
             // Written as !(x > 0) so that a NaN tolerance is rejected as well. An angle has to be
             // between 0 and 180 inclusive, and 0 is turned into the default later.
@@ -217,7 +218,7 @@ public class AdminService
         // A hunt with no steps is valid to save but cannot be turned into an event.
         if (hunt.Steps.Count == 0) throw new HttpException(400, "La caccia non ha step.");
         DateTime now = Now;
-        var ev = WorldTreasureHunt.Domain.Events.Event.FromHunt(hunt, now);
+        var ev = Event.FromHunt(hunt, now);
         ev.Name = input.Name.Trim();
         ev.Mode = input.Mode;
         ev.StartsAt = input.StartsAt;
@@ -297,7 +298,7 @@ public class AdminService
         // inside the invitation, and cannot be read again later. RegenerateToken is the only way
         // to get a new one.
         string token = PlayerTokens.Generate();
-        var player = new WorldTreasureHunt.Domain.Events.Player
+        var player = new Player
         {
             Event = ev, Team = team, Name = name, TokenHash = PlayerTokens.Hash(token),
             Status = PlayerStatus.New, CreatedAt = now
@@ -355,7 +356,7 @@ public class AdminService
                ?? throw new HttpException(404, "Evento non trovato.");
     }
 
-    private async Task<WorldTreasureHunt.Domain.Events.Player> FindPlayer(Guid eventId, Guid playerId, CancellationToken cancellationToken)
+    private async Task<Player> FindPlayer(Guid eventId, Guid playerId, CancellationToken cancellationToken)
     {
         // The player is matched together with the event id, so a player id that belongs to another
         // event gives a 404.
@@ -395,7 +396,7 @@ public class AdminService
         };
     }
 
-    private static PlayerStatusInfo ToStatus(WorldTreasureHunt.Domain.Events.Player player, Team team)
+    private static PlayerStatusInfo ToStatus(Player player, Team team)
     {
         return new PlayerStatusInfo
         {
@@ -404,7 +405,7 @@ public class AdminService
         };
     }
 
-    private static PlayerInvitation Invitation(WorldTreasureHunt.Domain.Events.Player player, Team team, string token)
+    private static PlayerInvitation Invitation(Player player, Team team, string token)
     {
         return new PlayerInvitation { Player = ToStatus(player, team), Token = token, Path = $"{InvitationPath}{token}" };
     }

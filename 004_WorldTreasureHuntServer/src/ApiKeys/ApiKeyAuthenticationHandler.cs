@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using WorldTreasureHunt.Data;
+using WorldTreasureHunt.Domain.ApiKeys;
 
 namespace WorldTreasureHunt.Server.ApiKeys;
 
@@ -37,7 +38,7 @@ public class ApiKeyAuthenticationHandler(
     // up directly.
     string keyHash = ApiKeySecrets.Hash(secret);
 
-    WorldTreasureHunt.Domain.ApiKeys.ApiKey? key = await _db.ApiKeys.AsNoTracking().SingleOrDefaultAsync(apiKey => apiKey.KeyHash == keyHash, Context.RequestAborted);
+    ApiKey? key = await _db.ApiKeys.AsNoTracking().SingleOrDefaultAsync(apiKey => apiKey.KeyHash == keyHash, Context.RequestAborted);
 
     // Constant-time comparison of the hashes, after the indexed lookup.
     if (key is null || key.RevokedAt is not null || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(key.KeyHash), Encoding.ASCII.GetBytes(keyHash))) {

@@ -273,8 +273,8 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
     /// Atomicità pura del contatore e del passo: chi aggiorna prima vince, il perdente
     /// rilegge e riprova.
     /// </summary>
-    private async Task<(Domain.Events.Player Player, T Result)> WithTeam<T>(
-        long playerId, Func<Domain.Events.Player, DateTime, T> action, CancellationToken cancellationToken)
+    private async Task<(Player Player, T Result)> WithTeam<T>(
+        long playerId, Func<Player, DateTime, T> action, CancellationToken cancellationToken)
     {
         // Up to ConcurrencyRetries passes: a DbUpdateException on the last pass is not caught and
         // reaches the caller. Each pass reloads player, event, steps and team results, so the
@@ -311,14 +311,14 @@ public class GameService(WorldTreasureHuntDbContext _db, TimeProvider _time, IPl
     /// <summary>
     /// Trova il giocatore dal token dell'invito: 404 se il token non è valido o il giocatore è uscito.
     /// </summary>
-    private async Task<Domain.Events.Player> FindByToken(string token, CancellationToken cancellationToken)
+    private async Task<Player> FindByToken(string token, CancellationToken cancellationToken)
     {
         // Blank tokens and tokens over 100 characters are rejected before hashing; both end in the
         // same 404 as an unknown token.
         var hash = string.IsNullOrWhiteSpace(token) || token.Length > 100
             ? null
             : PlayerTokens.Hash(token);
-        Domain.Events.Player? player = hash is null
+        Player? player = hash is null
             ? null
             : await _db.Players.Include(p => p.Event).SingleOrDefaultAsync(p => p.TokenHash == hash, cancellationToken);
         // A player who has left gets the same 404 as a bad token, so the response does not reveal

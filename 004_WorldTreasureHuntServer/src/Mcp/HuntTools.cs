@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Security.Claims;
+using Cloud.Dralenex.Shared.Web.Exceptions;
 using ModelContextProtocol;
 using ModelContextProtocol.Server;
 using WorldTreasureHunt.Domain.Events;
@@ -12,7 +13,7 @@ namespace WorldTreasureHunt.Server.Mcp;
 public class HuntTools(AdminService _admin,
     IHttpContextAccessor _httpContext,
     TimeProvider _time,
-    Microsoft.Extensions.Logging.ILogger<HuntTools> _logger)
+    ILogger<HuntTools> _logger)
 {
     /// <summary>Instructions the client shows to the model.</summary>
     public const string Instructions =
@@ -326,7 +327,7 @@ public class HuntTools(AdminService _admin,
         // Only client errors below 500 and argument errors are passed to the model as
         // McpException; server errors and anything else propagate unchanged.
         try { return await action(); }
-        catch (Cloud.Dralenex.Shared.Web.Exceptions.HttpException e) when (e.StatusCode < 500)
+        catch (HttpException e) when (e.StatusCode < 500)
         {
             throw new McpException(e.Message, e);
         }

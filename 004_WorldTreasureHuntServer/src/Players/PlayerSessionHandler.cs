@@ -17,10 +17,10 @@ public class PlayerSessionHandler : AuthenticationHandler<AuthenticationSchemeOp
         IOptionsMonitor<AuthenticationSchemeOptions> options,
         ILoggerFactory logger,
         UrlEncoder encoder,
-        WorldTreasureHuntDbContext _db
+        WorldTreasureHuntDbContext db
     ) : base(options, logger, encoder)
     {
-        dbContext = _db;
+        dbContext = db;
     }
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
